@@ -180,6 +180,11 @@ namespace NordeBex
                 // characters.
                 var allDataString = Encoding.UTF8.GetString(data);
                 onStringDataReceived(allDataString);
+                String[] fields = allDataString.TrimEnd('\n').TrimEnd('\r').Split('|');
+                if (fields.Length == 7)
+                {
+                    onObjDataReceived(new InfoCCCD(fields[0], fields[1], fields[2], fields[3], fields[4], fields[5], fields[6]));
+                }
             }
             catch(System.Exception ex) {
                 onErrorReceived("Khong doc duoc QR code: " + ex.Message);
