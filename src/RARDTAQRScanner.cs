@@ -56,26 +56,26 @@ namespace NordeBex
                 // Get array of all the USB devices which has previously been installed on the host
 
                 RegistryKey localMachine = Registry.LocalMachine;
-                RegistryKey rkEnum = localMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
+                using RegistryKey rkEnum = localMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
 
                 string[] szDevices = rkEnum.GetSubKeyNames();
                 foreach (string device in szDevices)
                 {
-                    RegistryKey rkDevice = rkEnum.OpenSubKey(device);
+                    using RegistryKey rkDevice = rkEnum.OpenSubKey(device);
 
                     foreach (string instance in rkDevice.GetSubKeyNames())
                     {
                         if (RxPattern.Match(instance).Success)
                         {
-                            RegistryKey rkInstance = rkDevice.OpenSubKey(instance);
+                            using RegistryKey rkInstance = rkDevice.OpenSubKey(instance);
                             foreach (string key in rkInstance.GetSubKeyNames())
                             {
-                                RegistryKey rkFinal = rkInstance.OpenSubKey(key);
-                                RegistryKey rkPortName = rkFinal.OpenSubKey("Device Parameters");
+                                using RegistryKey rkFinal = rkInstance.OpenSubKey(key);
+                                using RegistryKey rkPortName = rkFinal.OpenSubKey("Device Parameters");
                                 // A port counts as a match only when some instance of a device
                                 // with this VID/PID has this exact PortName under "Device
-                                // Parameters".
-                                if (szFriendlyComPortName.Equals((string)rkPortName.GetValue("PortName")))
+                                // Parameters"; an instance without that subkey is passed over.
+                                if (szFriendlyComPortName.Equals((string)rkPortName?.GetValue("PortName")))
                                 {
                                     return true;
                                 }
@@ -86,7 +86,7 @@ namespace NordeBex
             }
             catch (Exception ex)
             {
-                // Any exception while walking the registry, including a missing subkey, is
+                // Any exception while walking the registry, such as a missing Enum key, is
                 // reported here and the method returns false.
                 onErrorReceived("Co loi khi check PID/VID" + ex.Message);
             }
@@ -157,7 +157,7 @@ namespace NordeBex
                 port.ReadTimeout = 3000;
                 return true;
             }
-            catch (System.IO.IOException ex)
+            catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
             {
                 onErrorReceived("Khong the khoi dong thiet bi: " + ex.Message);
                 return false;
@@ -173,8 +173,13 @@ namespace NordeBex
                 Thread.Sleep(100);
                 SerialPort sp = (SerialPort)sender;
                 // Reads only what is buffered at this moment. Bytes that arrive later raise a new
-                // event and are delivered as a separate string.
+                // event and are delivered as a separate string; an event that finds nothing
+                // buffered, because an earlier one has read it, delivers nothing.
                 byte[] data = new byte[sp.BytesToRead];
+                if (data.Length == 0)
+                {
+                    return;
+                }
                 sp.Read(data, 0, data.Length);
                 // A multi-byte UTF-8 character split across two reads decodes as replacement
                 // characters.

@@ -10,16 +10,24 @@ using NordeBex;
 
 public static class SerialEvents
 {
+    const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+    static readonly FieldInfo portField = typeof(RARDTAQRScanner).GetField("port", hidden);
+    static readonly MethodInfo raise = typeof(SerialPort).GetMethod("OnDataReceived", hidden, null, new Type[] { typeof(SerialDataReceivedEventArgs) }, null);
+    static readonly object args = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), hidden, null, new object[] { SerialData.Chars }, null);
+
+    // Raises DataReceived once on the scanner's port, whatever waits there: a driver does so too
+    // for bytes that an earlier event has already read.
+    public static void Raise(RARDTAQRScanner scanner)
+    {
+        raise.Invoke(portField.GetValue(scanner), new object[] { args });
+    }
+
     public static void Start(RARDTAQRScanner scanner)
     {
         if (Type.GetType("Mono.Runtime") == null)
         {
             return;
         }
-        BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
-        FieldInfo portField = typeof(RARDTAQRScanner).GetField("port", hidden);
-        MethodInfo raise = typeof(SerialPort).GetMethod("OnDataReceived", hidden, null, new Type[] { typeof(SerialDataReceivedEventArgs) }, null);
-        object args = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), hidden, null, new object[] { SerialData.Chars }, null);
         Thread thread = new Thread(() =>
         {
             while (true)
@@ -29,7 +37,7 @@ public static class SerialEvents
                     SerialPort port = (SerialPort)portField.GetValue(scanner);
                     if (port != null && port.IsOpen && port.BytesToRead > 0)
                     {
-                        raise.Invoke(port, new object[] { args });
+                        Raise(scanner);
                     }
                 }
                 catch (Exception)

@@ -115,9 +115,12 @@ public class ScannerTests : IDisposable
         Assert.Equal(Type.GetType("Mono.Runtime") == null ? "HELLO" : "", (string)form.Invoke(new Func<string>(() => box.Text)));
         Assert.False((bool)form.Invoke(new Func<bool>(Clipboard.ContainsText)));
 
+        // An event that finds nothing buffered, as when an earlier one has read it all.
+        new Thread(() => SerialEvents.Raise(scanner)).Start();
+        Thread.Sleep(500);
         scanner.isEnabledKeyboard = false;
         Scan("QUIET");
-        Next(texts);
+        Assert.Equal("QUIET\r\n", Next(texts));
         Keys typed;
         Assert.False(keys.TryTake(out typed, 500));
         form.Invoke(new Action(form.Close));
