@@ -29,8 +29,7 @@ namespace NordeBex
         {
 
             List<String> matchedPortNames = new List<string>();
-            List<String> comPortList = new List<string>(SerialPort.GetPortNames());
-            foreach (string friendlyName in comPortList) {
+            foreach (string friendlyName in SerialPort.GetPortNames()) {
 
                 if (IsVidPidMatchFound(friendlyName, RARDTAQRScanner.RAR_DTA_VID, RARDTAQRScanner.RAR_DTA_PID))
                 {
@@ -55,11 +54,9 @@ namespace NordeBex
                 Regex RxPattern = new Regex(szPattern, RegexOptions.IgnoreCase);
                 // Get array of all the USB devices which has previously been installed on the host
 
-                RegistryKey localMachine = Registry.LocalMachine;
-                using RegistryKey rkEnum = localMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
+                using RegistryKey rkEnum = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
 
-                string[] szDevices = rkEnum.GetSubKeyNames();
-                foreach (string device in szDevices)
+                foreach (string device in rkEnum.GetSubKeyNames())
                 {
                     using RegistryKey rkDevice = rkEnum.OpenSubKey(device);
 
